@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -264,9 +265,9 @@ namespace Gartetix.GartetixX.Caches
 				if (File.Exists(lMetaFilePath))
 					File.Delete(lMetaFilePath);
 
-				// The .state file holds "date|version" as "{0}|{1}"; GetImageFromProtocolCache
-				// splits on '|' and parses both parts back with the same default formatting.
-				File.WriteAllText(lMetaFilePath, string.Format("{0}|{1}", aMetaData.Item1.ToString(), aMetaData.Item3.ToString()));
+				// The .state file holds "date|version" as "{0}|{1}", the date in the round-trip
+				// format "o"; GetImageFromProtocolCache splits on '|' and parses both parts back.
+				File.WriteAllText(lMetaFilePath, string.Format("{0}|{1}", aMetaData.Item1.ToString("o"), aMetaData.Item3.ToString()));
 
 				lMetaFilePath = Path.ChangeExtension(lFilePath, "json");
 
@@ -351,9 +352,9 @@ namespace Gartetix.GartetixX.Caches
 
 										foreach (string lFile in Directory.EnumerateFiles(lTargetPath))
 										{
-											// StartsWith also matches longer ids: item "page1"
-											// deletes "page1.cache" and "page12.cache" alike.
-											if (Path.GetFileName(lFile).StartsWith(lFileName))
+											// The name is matched up to the dot after the id, so
+											// item "page1" deletes "page1.cache" but not "page12.cache".
+											if (Path.GetFileName(lFile).StartsWith(lFileName + "."))
 												File.Delete(Path.Combine(lPath, lFile));
 										}
 									}
@@ -381,8 +382,8 @@ namespace Gartetix.GartetixX.Caches
 								string lExceptPath = aExceptFolderTypeId != null ? aCacheFolderType + aExceptFolderTypeId : string.Empty;
 								foreach (string lDirectory in Directory.EnumerateDirectories(lPath))
 								{
-									string[] lDirectoryNames = lDirectory.Split('\\');
-									// The folder name is taken after the last '\\'; every folder
+									string[] lDirectoryNames = lDirectory.Split(Path.DirectorySeparatorChar);
+									// The folder name is taken after the last directory separator; every folder
 									// starting with the type is deleted except the one named type
 									// plus the except id.
 									if (lDirectoryNames.Any() && lDirectoryNames.Last().StartsWith(aCacheFolderType) && lDirectoryNames.Last() != lExceptPath)
@@ -448,7 +449,7 @@ namespace Gartetix.GartetixX.Caches
 								// An unparsable date, or one before 1900, becomes now minus seven
 								// days, so it is kept for an older check date and dropped for a
 								// newer one.
-								if (!DateTime.TryParse(lMetaData[0], out lLastModifiedDate) || lLastModifiedDate.Year < 1900)
+								if (!DateTime.TryParseExact(lMetaData[0], "o", CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out lLastModifiedDate) || lLastModifiedDate.Year < 1900)
 									lLastModifiedDate = DateTime.Now.AddDays(-7);
 							}
 
