@@ -18,7 +18,7 @@ namespace Gartetix.GartetixX.Caches
 		#region Properties
 		public static ConcurrentBag<Font> FontCache = new ConcurrentBag<Font>();
 
-		private static bool _fontCacheInUse = false;
+		private static int _fontCacheInUse = 0;
 
 		public static ConcurrentBag<Pen> PenCache = new ConcurrentBag<Pen>();
 
@@ -44,8 +44,7 @@ namespace Gartetix.GartetixX.Caches
 
 			try
 			{
-				while (_fontCacheInUse) ;
-				_fontCacheInUse = true;
+				SpinWait.SpinUntil(() => Interlocked.CompareExchange(ref _fontCacheInUse, 1, 0) == 0);
 
 				if (FontCache == null)
 				{
@@ -53,11 +52,11 @@ namespace Gartetix.GartetixX.Caches
 					FontCache = new ConcurrentBag<Font>();
 				}
 
-				if (FontCache.Any(s => s.Size == aSize && s.Bold == aBold && s.Italic == aItalic && s.Underline == aUnderline && s.Strikeout == aStrikethrough && s.Name == aName))
+				if (FontCache.Any(s => s.Size == aSize && s.Bold == aBold && s.Italic == aItalic && s.Underline == aUnderline && s.Strikeout == aStrikethrough && s.OriginalFontName == aName))
 				{
 					try
 					{
-						lCache = FontCache.FirstOrDefault(s => s.Size == aSize && s.Bold == aBold && s.Italic == aItalic && s.Underline == aUnderline && s.Strikeout == aStrikethrough && s.Name == aName);
+						lCache = FontCache.FirstOrDefault(s => s.Size == aSize && s.Bold == aBold && s.Italic == aItalic && s.Underline == aUnderline && s.Strikeout == aStrikethrough && s.OriginalFontName == aName);
 					}
 					catch (Exception)
 					{
@@ -68,7 +67,7 @@ namespace Gartetix.GartetixX.Caches
 							// The recursive call takes the lock itself, so this frame must release
 							// it now and skip the release in finally.
 							lUnLockCache = false;
-							_fontCacheInUse = false;
+							Interlocked.Exchange(ref _fontCacheInUse, 0);
 
 							lCache = CheckFontCache(aName, aSize, aBold, aItalic, aUnderline, aStrikethrough, aRetry);
 						}
@@ -112,7 +111,7 @@ namespace Gartetix.GartetixX.Caches
 					ErrorLogger.StaticLogger.Log(ErrorLogLevel.Debug, "CheckFontCache", string.Format("Retrying {0}.", aRetry));
 					--aRetry;
 					lUnLockCache = false;
-					_fontCacheInUse = false;
+					Interlocked.Exchange(ref _fontCacheInUse, 0);
 
 					lCache = CheckFontCache(aName, aSize, aBold, aItalic, aUnderline, aStrikethrough, aRetry);
 				}
@@ -128,7 +127,7 @@ namespace Gartetix.GartetixX.Caches
 			finally
 			{
 				if (lUnLockCache)
-					_fontCacheInUse = false;
+					Interlocked.Exchange(ref _fontCacheInUse, 0);
 			}
 
 			return lCache;
@@ -395,14 +394,16 @@ namespace Gartetix.GartetixX.Caches
 					else
 					{
 						// No folder type given: the whole user folder is removed.
-						Directory.Delete(lPath, true);
+						if (Directory.Exists(lPath))
+							Directory.Delete(lPath, true);
 					}
 				}
 				else
 				{
 					// No user given: the whole mandate folder, with all users, is removed; a null
 					// mandate maps to "mandate_0".
-					Directory.Delete(lPath, true);
+					if (Directory.Exists(lPath))
+						Directory.Delete(lPath, true);
 				}
 			}
 			catch (Exception)

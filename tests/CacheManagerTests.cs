@@ -66,7 +66,7 @@ namespace Gartetix.GartetixX.Caches.Tests
 		}
 
 		[Fact]
-		public void FontCache_FallsBackOnEmptyNameAndSize_AndRebuildsANullCache()
+		public void FontCache_FallsBackOnEmptyNameAndSize_SharesAFontOfAMissingFamily_AndRebuildsANullCache()
 		{
 			CacheManager.FontCache = null;
 			StringWriter lLog = new StringWriter();
@@ -80,6 +80,7 @@ namespace Gartetix.GartetixX.Caches.Tests
 				Assert.Equal("Calibri", lFont.OriginalFontName);
 				Assert.Equal(10f, lFont.Size);
 				Assert.Contains(lFont, CacheManager.FontCache);
+				Assert.Same(lFont, CacheManager.CheckFontCache("Calibri", 10f));
 				Assert.Contains("FontCache reinitialized.", lLog.ToString());
 			}
 			finally
@@ -243,7 +244,7 @@ namespace Gartetix.GartetixX.Caches.Tests
 		}
 
 		[Fact]
-		public void ClearProtocolCache_UserAndMandate_RemoveTheirWholeFolder()
+		public void ClearProtocolCache_UserAndMandate_RemoveTheirWholeFolder_AndPassWhenItIsGone()
 		{
 			SavePage(1, "protocol", 5, "page", 1, DateTime.Now);
 			SavePage(2, "protocol", 5, "page", 1, DateTime.Now);
@@ -251,10 +252,12 @@ namespace Gartetix.GartetixX.Caches.Tests
 			Assert.True(CacheManager.ClearProtocolCache(MandateId, 1));
 
 			Assert.Equal(new[] { "user_2" }, ListFolders(MandatePath));
+			Assert.True(CacheManager.ClearProtocolCache(MandateId, 1));
 
 			Assert.True(CacheManager.ClearProtocolCache(MandateId));
 
 			Assert.False(Directory.Exists(MandatePath));
+			Assert.True(CacheManager.ClearProtocolCache(MandateId));
 		}
 		#endregion Tests
 
