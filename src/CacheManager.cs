@@ -227,7 +227,7 @@ namespace Gartetix.GartetixX.Caches
 		/// Overwrites the cached JPEG (quality 90) and its .state and .json side files for one
 		/// item, creating the folder if needed.
 		/// </summary>
-		public static bool SaveProtocollImageToCache(Bitmap lImage, int? aMandateId, int aUserId, string aCacheFolderType, int aFolderTypeId, string aItemType, int aItemId, Tuple<DateTime, string, Version> aMetaData)
+		public static bool SaveProtocollImageToCache(Bitmap aImage, int? aMandateId, int aUserId, string aCacheFolderType, int aFolderTypeId, string aItemType, int aItemId, Tuple<DateTime, string, Version> aMetaData)
 		{
 			bool lResult = true;
 
@@ -255,7 +255,7 @@ namespace Gartetix.GartetixX.Caches
 				lEncoderParams.Param[1] = new EncoderParameter(Encoder.ScanMethod, (byte)EncoderValue.ScanMethodInterlaced);
 				lEncoderParams.Param[2] = new EncoderParameter(Encoder.RenderMethod, (byte)EncoderValue.RenderNonProgressive);
 
-				lImage.Save(lFilePath, lEncoder, lEncoderParams);
+				aImage.Save(lFilePath, lEncoder, lEncoderParams);
 
 				// ChangeExtension on "page12.cache" gives "page12.cache.state", and with "json"
 				// gives "page12.json", so the three files share the base name.
