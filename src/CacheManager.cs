@@ -429,9 +429,6 @@ namespace Gartetix.GartetixX.Caches
 				string lFilePath;
 				if (CheckProtocolImageCache(aMandateId, aUserId, aCacheFolderType, aFolderTypeId, aItemType, aItemId, out lFilePath))
 				{
-					aImage = null;
-					aMetaData = null;
-
 					DateTime lLastModifiedDate = DateTime.MinValue;
 					Version lBuildVersion = null;
 					string lProtocolInfo = string.Empty;
@@ -480,7 +477,6 @@ namespace Gartetix.GartetixX.Caches
 					}
 					else
 					{
-						lProtocolFilePath = Path.ChangeExtension(lFilePath, "json");
 						if (File.Exists(lProtocolFilePath))
 							lProtocolInfo = File.ReadAllText(lProtocolFilePath);
 
